@@ -339,8 +339,8 @@ internal static class OBBETORAlphaLauncher
     {
         List<int> ids = new List<int>();
         string app = Path.Combine(Root, "app");
-        // The trailing backslash stops a sibling folder such as "app2" from matching.
-        string prefix = app.TrimEnd('\\') + "\\";
+        // The trailing separator stops a sibling folder such as "app2" from matching.
+        string prefix = app.TrimEnd('\\') + Path.DirectorySeparatorChar;
         try
         {
             using (ManagementObjectSearcher mos = new ManagementObjectSearcher(
@@ -361,7 +361,7 @@ internal static class OBBETORAlphaLauncher
     private static void StopAll()
     {
         // This prefix covers every executable under the install root, not only the app host.
-        string prefix = Root.TrimEnd('\\') + "\\";
+        string prefix = Root.TrimEnd('\\') + Path.DirectorySeparatorChar;
         int self = Process.GetCurrentProcess().Id;
         // Two passes, 600 ms apart, also catch processes started while the first pass was killing.
         for (int pass = 0; pass < 2; pass++)
