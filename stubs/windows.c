@@ -270,7 +270,7 @@ int AdjustTokenPrivileges(void *token, int disableAll, void *state, int len, voi
 /* Does one script line; returns 0, or 1 when it fails. */
 static int command(const char *line, char *vhd, int *disk, int *part)
 {
-    char arg[4096], letter, old[4096];
+    char arg[4096], letter, vol[4160];
     unsigned long long mb;
     vdisk v;
     if (sscanf(line, "create vdisk file=\"%4095[^\"]\" maximum=%llu", arg, &mb) == 2)
@@ -309,8 +309,8 @@ static int command(const char *line, char *vhd, int *disk, int *part)
     if (sscanf(line, "format fs=ntfs quick label=\"%255[^\"]\"", arg) == 1)
     {
         if (*part < 0 || read_vd(vhd, &v) != 0) return 1;
-        snprintf(old, sizeof old, "%s.volume", vhd);
-        run("rm", "-rf", old);
+        snprintf(vol, sizeof vol, "%s.volume", vhd);
+        run("rm", "-rf", vol);
         snprintf(v.label, sizeof v.label, "%s", arg);
         return write_vd(vhd, &v) != 0;
     }

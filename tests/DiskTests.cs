@@ -7,7 +7,7 @@ public class DiskTests
 {
     private static string[] Rules(Install i)
     {
-        string f = i.Drive("firewall-rules.txt");
+        string f = i.OnMachine("firewall-rules.txt");
         return File.Exists(f) ? File.ReadAllLines(f) : new string[0];
     }
 
@@ -27,19 +27,19 @@ public class DiskTests
             Assert.Equal("F", cfg.GetProperty("mountLetter").GetString());
             Assert.Equal(8, cfg.GetProperty("diskGB").GetInt32());
             Assert.Equal(@"F:\zenvizo-data", cfg.GetProperty("vaultPath").GetString());
-            Assert.Equal("obbetor-vhd-obbetor-alpha", File.ReadAllText(i.Drive(@"F:\zenvizo-data/.obbetor-alpha-disk")));
+            Assert.Equal("obbetor-vhd-obbetor-alpha", File.ReadAllText(i.OnMachine(@"F:\zenvizo-data/.obbetor-alpha-disk")));
             Assert.Contains("virtdisk create+attach ok", i.Text("logs/obbetor-alpha-disk.log"));
             Assert.Single(Rules(i), r => r.Contains("\tname=OBBETOR Craft\t") && r.Contains("\tprogram=" + i.Luanti + "\t"));
-            File.WriteAllText(i.Drive(@"F:\zenvizo-data/mine.txt"), "kept");
+            File.WriteAllText(i.OnMachine(@"F:\zenvizo-data/mine.txt"), "kept");
 
             Assert.Equal(0, i.Disk("detach", i.Vhd, i.Root));
-            Assert.False(Directory.Exists(i.Drive(@"F:\")));
-            Assert.False(File.Exists(i.Drive(@"F:\zenvizo-data/.obbetor-alpha-disk")));
+            Assert.False(Directory.Exists(i.OnMachine(@"F:\")));
+            Assert.False(File.Exists(i.OnMachine(@"F:\zenvizo-data/.obbetor-alpha-disk")));
 
             Assert.Equal(0, i.Disk("attach", i.Vhd, i.Root));
             Assert.Equal("F", i.Json("isolation-portable.json").GetProperty("mountLetter").GetString());
             Assert.Equal(8, i.Json("isolation-portable.json").GetProperty("diskGB").GetInt32());
-            Assert.Equal("kept", File.ReadAllText(i.Drive(@"F:\zenvizo-data/mine.txt")));
+            Assert.Equal("kept", File.ReadAllText(i.OnMachine(@"F:\zenvizo-data/mine.txt")));
             Assert.Single(Rules(i));
         }
     }
@@ -55,11 +55,11 @@ public class DiskTests
             Assert.False(Attached(i));
 
             i.Create();
-            File.WriteAllText(i.Drive(@"F:\zenvizo-data/old.txt"), "old");
+            File.WriteAllText(i.OnMachine(@"F:\zenvizo-data/old.txt"), "old");
             Assert.Equal(0, i.Disk("recreate", i.Vhd, "6", i.Root, "F"));
             Assert.True(Attached(i));
-            Assert.False(File.Exists(i.Drive(@"F:\zenvizo-data/old.txt")));
-            Assert.True(File.Exists(i.Drive(@"F:\zenvizo-data/.obbetor-alpha-disk")));
+            Assert.False(File.Exists(i.OnMachine(@"F:\zenvizo-data/old.txt")));
+            Assert.True(File.Exists(i.OnMachine(@"F:\zenvizo-data/.obbetor-alpha-disk")));
             Assert.Equal(6, i.Json("isolation-portable.json").GetProperty("diskGB").GetInt32());
         }
     }

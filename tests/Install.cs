@@ -8,7 +8,7 @@ using System.Text.Json;
 // stubs/ use as the machine. Programs start through stubs/run, as README says.
 public sealed class Install : IDisposable
 {
-    public static readonly string Repo = FindRepo();
+    private static readonly string Repo = FindRepo();
     public readonly string Root;
     public readonly string Machine;
     private readonly string top;
@@ -40,7 +40,7 @@ public sealed class Install : IDisposable
 
     public JsonElement Json(string rel) { return JsonDocument.Parse(Text(rel)).RootElement; }
 
-    public string Drive(string name) { return Path.Combine(Machine, name); }
+    public string OnMachine(string name) { return Path.Combine(Machine, name); }
 
     public int Run(string exe, params string[] args)
     {

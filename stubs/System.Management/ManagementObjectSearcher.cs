@@ -84,13 +84,13 @@ namespace System.Management
                 Match m = Regex.Match(Path.GetFileName(f), @"^\\\\\.\\PhysicalDrive(\d+)$");
                 if (!m.Success) continue;
                 string[] lines = File.ReadAllLines(f);
-                disks.Add(Make("Number", UInt32.Parse(m.Groups[1].Value), "Location", lines.Length > 0 ? lines[0] : "",
-                    "DriveLetter", lines.Length > 1 && lines[1].Length > 0 ? lines[1][0] : '\0'));
+                disks.Add(Make("Number", UInt32.Parse(m.Groups[1].Value), "Location", lines.Length > 0 ? lines[0] : ""));
             }
             return disks;
         }
 
-        // A disk file holds maximum=<bytes>, then partition=N once it has a partition.
+        // A disk file holds maximum=<bytes>, then partition=N once it has a partition; the disk's
+        // letter is the second line of its \\.\PhysicalDriveN file.
         private static List<ManagementObject> Partitions()
         {
             List<ManagementObject> parts = new List<ManagementObject>();
@@ -99,11 +99,13 @@ namespace System.Management
                 string vhd = (string)d["Location"];
                 if (!File.Exists(vhd)) continue;
                 string text = File.ReadAllText(vhd);
+                string[] disk = File.ReadAllLines(@"\\.\PhysicalDrive" + d["Number"]);
                 Match part = Regex.Match(text, @"^partition=(\d+)", RegexOptions.Multiline);
                 Match max = Regex.Match(text, @"^maximum=(\d+)", RegexOptions.Multiline);
                 if (!part.Success) continue;
                 parts.Add(Make("DiskNumber", d["Number"], "PartitionNumber", UInt32.Parse(part.Groups[1].Value),
-                    "DriveLetter", d["DriveLetter"], "Size", max.Success ? UInt64.Parse(max.Groups[1].Value) : 0UL));
+                    "DriveLetter", disk.Length > 1 && disk[1].Length > 0 ? disk[1][0] : '\0',
+                    "Size", max.Success ? UInt64.Parse(max.Groups[1].Value) : 0UL));
             }
             return parts;
         }
