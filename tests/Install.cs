@@ -60,7 +60,7 @@ public sealed class Install : IDisposable
             p.ErrorDataReceived += delegate { };
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
-            if (!p.WaitForExit(120000)) { p.Kill(true); throw new TimeoutException(exe + " did not end"); }
+            if (!p.WaitForExit(180000)) { p.Kill(true); throw new TimeoutException(exe + " did not end"); }
             return p.ExitCode;
         }
     }

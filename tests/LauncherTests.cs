@@ -48,6 +48,23 @@ public class LauncherTests
             Assert.Contains("mount " + i.Vhd, log);
             Assert.Contains("disk attach exit=0", log);
             Assert.Contains("launch ok pid=", log);
+            i.Run(i.Launcher, "--obbetor-stop");
+
+            // A vault on drive C doesn't count as mounted, even with the disk's marker in it.
+            i.Disk("detach", i.Vhd, i.Root);
+            Directory.CreateDirectory(i.OnMachine(@"C:\zenvizo-data"));
+            File.WriteAllText(i.OnMachine(@"C:\zenvizo-data/.obbetor-alpha-disk"), "obbetor-vhd-obbetor-alpha");
+            string cfg = Path.Combine(i.Root, "isolation-portable.json");
+            File.WriteAllText(cfg, File.ReadAllText(cfg).Replace(@"F:\\zenvizo", @"C:\\zenvizo"));
+            Assert.Equal(0, i.Run(i.Launcher));
+            Assert.DoesNotContain(@"C:\zenvizo-data", i.Text("launch/electron-console.log"));
+
+            // An attach that outlasts the two-minute wait leaves the outcome to the vault's re-check.
+            i.Disk("detach", i.Vhd, i.Root);
+            File.WriteAllText(i.DiskTool, "#!/bin/sh\nsleep 125\n");
+            File.SetUnixFileMode(i.DiskTool, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Assert.Equal(1, i.Run(i.Launcher));
+            Assert.Contains("ERROR OBBETOR Alpha needs its virtual disk", i.Text("logs/launcher.log"));
         }
     }
 

@@ -74,7 +74,7 @@ internal static class OBBETORAlphaLauncher
         string v = Field(cfg, "vaultPath");
         // The vault must be the folder zenvizo-data at the root of drive D through Z. The C drive
         // and nested paths are rejected.
-        if (!Regex.IsMatch(v, @"^[D-Za-z]:\\zenvizo-data$", RegexOptions.IgnoreCase)) return false;
+        if (!Regex.IsMatch(v, @"^[D-Zd-z]:\\zenvizo-data$", RegexOptions.IgnoreCase)) return false;
         if (!string.Equals(Field(cfg, "vhdPath"), vhd, StringComparison.OrdinalIgnoreCase)) return false;
         // The vault counts as mounted only if its marker file holds the disk tag. A config that
         // names a vault without the disk attached fails this check.
@@ -106,9 +106,9 @@ internal static class OBBETORAlphaLauncher
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
                 using (Process p = Process.Start(psi))
                 {
-                    // The wait is capped at two minutes.
-                    p.WaitForExit(120000);
-                    Say("disk attach exit=" + p.ExitCode);
+                    // The wait is capped at two minutes. A tool still running then has no exit code
+                    // yet, and the re-check below decides.
+                    if (p.WaitForExit(120000)) Say("disk attach exit=" + p.ExitCode);
                 }
             }
             catch (System.ComponentModel.Win32Exception e)
