@@ -57,14 +57,14 @@ internal static class OBBETORAlphaDisk
     private static extern bool OpenProcessToken(IntPtr p, uint access, out IntPtr token);
 
     [StructLayout(LayoutKind.Sequential, Pack = 4)]
-    private struct TOKEN_PRIV1 { public uint Count; public long Luid; public uint Attr; }
+    private struct TOKEN_PRIVILEGES { public uint Count; public long Luid; public uint Attr; }
 
     [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern bool LookupPrivilegeValue(string sys, string name, out long luid);
 
     [DllImport("advapi32.dll", SetLastError = true)]
     private static extern bool AdjustTokenPrivileges(IntPtr token, bool disableAll,
-        ref TOKEN_PRIV1 state, int len, IntPtr prev, IntPtr retLen);
+        ref TOKEN_PRIVILEGES state, int len, IntPtr prev, IntPtr retLen);
 
     private static int Main(string[] a)
     {
@@ -143,7 +143,7 @@ internal static class OBBETORAlphaDisk
         {
             string cfg = File.ReadAllText(Path.Combine(root, "isolation-portable.json"));
             // The pattern allows backslash escapes inside the string, and Unescape turns the
-            // doubled backslashes written by J back into single ones.
+            // doubled backslashes written by JsonString back into single ones.
             Match m = Regex.Match(cfg, "\"vhdPath\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"");
             if (m.Success) vhd = Regex.Unescape(m.Groups[1].Value);
         }
@@ -314,7 +314,7 @@ internal static class OBBETORAlphaDisk
         {
             long luid;
             if (!LookupPrivilegeValue(null, name, out luid)) return;
-            TOKEN_PRIV1 tp = new TOKEN_PRIV1();
+            TOKEN_PRIVILEGES tp = new TOKEN_PRIVILEGES();
             tp.Count = 1; tp.Luid = luid; tp.Attr = 0x2; // SE_PRIVILEGE_ENABLED
             // The result is not checked. If the privilege is missing, the failure shows up as a
             // nonzero AttachVirtualDisk code.
@@ -782,7 +782,7 @@ internal static class OBBETORAlphaDisk
 
     // ---------------- config / detach / remove ----------------
 
-    private static string J(string s)
+    private static string JsonString(string s)
     {
         // Only backslash and double quote are escaped. This is enough for paths, letters and the
         // fixed names written here.
@@ -810,17 +810,17 @@ internal static class OBBETORAlphaDisk
         sb.Append("{\r\n");
         sb.Append("  \"firstRunComplete\": true,\r\n");
         sb.Append("  \"diskGB\": ").Append(disk).Append(",\r\n");
-        sb.Append("  \"vhdPath\": ").Append(J(vhd)).Append(",\r\n");
-        sb.Append("  \"mountLetter\": ").Append(J(l.ToString())).Append(",\r\n");
-        sb.Append("  \"vaultPath\": ").Append(J(vault)).Append(",\r\n");
-        sb.Append("  \"appPath\": ").Append(J(Path.Combine(root, "app"))).Append(",\r\n");
-        sb.Append("  \"installRoot\": ").Append(J(root)).Append(",\r\n");
+        sb.Append("  \"vhdPath\": ").Append(JsonString(vhd)).Append(",\r\n");
+        sb.Append("  \"mountLetter\": ").Append(JsonString(l.ToString())).Append(",\r\n");
+        sb.Append("  \"vaultPath\": ").Append(JsonString(vault)).Append(",\r\n");
+        sb.Append("  \"appPath\": ").Append(JsonString(Path.Combine(root, "app"))).Append(",\r\n");
+        sb.Append("  \"installRoot\": ").Append(JsonString(root)).Append(",\r\n");
         sb.Append("  \"isolationType\": \"VHD-DISKPART\",\r\n");
         sb.Append("  \"windowsBlocked\": false,\r\n  \"focusLock\": false,\r\n  \"portable\": true,\r\n  \"lab\": false,\r\n");
         sb.Append("  \"safeMode\": false,\r\n  \"vhdFailed\": false,\r\n");
-        sb.Append("  \"instanceId\": ").Append(J(InstanceId(root))).Append(",\r\n");
-        sb.Append("  \"productName\": ").Append(J(ProductName(root))).Append(",\r\n");
-        sb.Append("  \"setupAt\": ").Append(J(DateTime.UtcNow.ToString("o"))).Append(",\r\n");
+        sb.Append("  \"instanceId\": ").Append(JsonString(InstanceId(root))).Append(",\r\n");
+        sb.Append("  \"productName\": ").Append(JsonString(ProductName(root))).Append(",\r\n");
+        sb.Append("  \"setupAt\": ").Append(JsonString(DateTime.UtcNow.ToString("o"))).Append(",\r\n");
         sb.Append("  \"note\": \"OBBETOR Alpha product VHD - separate from Lab\"\r\n}\r\n");
         // UTF-8 is written without a BOM so the regex readers in this file see the opening brace
         // as the first character.
