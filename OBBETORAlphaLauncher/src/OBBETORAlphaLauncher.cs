@@ -189,9 +189,8 @@ internal static class OBBETORAlphaLauncher
 
     private static bool IsAscii(string s)
     {
-        string v = s ?? "";
         // Any char above '~' (0x7E) counts as non-ASCII. Control characters pass.
-        foreach (char c in v) if (c > '~') return false;
+        foreach (char c in s ?? "") if (c > '~') return false;
         return true;
     }
 
@@ -202,7 +201,7 @@ internal static class OBBETORAlphaLauncher
             // The hash is MD5 of the root as UTF-16, with the trailing backslash removed, so
             // "X:\a\" and "X:\a" match. The first 4 bytes become 8 hex chars, which gives each
             // install root its own folder.
-            byte[] h = md5.ComputeHash(System.Text.Encoding.Unicode.GetBytes(Root.TrimEnd('\\')));
+            byte[] h = md5.ComputeHash(Encoding.Unicode.GetBytes(Root.TrimEnd('\\')));
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < 4; i++) sb.Append(h[i].ToString("x2"));
             return sb.ToString();

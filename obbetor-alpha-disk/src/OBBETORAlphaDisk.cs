@@ -325,7 +325,7 @@ internal static class OBBETORAlphaDisk
 
     private static VIRTUAL_STORAGE_TYPE VhdxType()
     {
-        VIRTUAL_STORAGE_TYPE t; t.DeviceId = 3; t.VendorId = VendorMicrosoft; return t;
+        VIRTUAL_STORAGE_TYPE t; t.DeviceId = DEV_VHDX; t.VendorId = VendorMicrosoft; return t;
     }
 
     private static readonly Guid VendorMicrosoft = new Guid("EC984AEC-A0F9-47E9-901F-71415A66345B");
@@ -399,9 +399,9 @@ internal static class OBBETORAlphaDisk
         {
             for (int i = 0; i < 256; i += 4) Marshal.WriteInt32(p, i, 0);
             Marshal.WriteInt32(p, 0, 2); // CREATE_VIRTUAL_DISK_VERSION_2
-            // MaximumSize is in bytes, e.g. gb = 4 gives 4 × 1024³ = 4294967296. The long cast
-            // keeps large sizes from overflowing int.
-            Marshal.WriteInt64(p, 24, (long)gb * 1024L * 1024L * 1024L); // MaximumSize bytes
+            // MaximumSize is in bytes, e.g. gb = 4 gives 4 × 1024³ = 4294967296. The long factors
+            // keep large sizes from overflowing int.
+            Marshal.WriteInt64(p, 24, gb * 1024L * 1024L * 1024L); // MaximumSize bytes
             int rc = CreateVirtualDisk(ref type, vhd, 0, IntPtr.Zero, 0, 0, p, IntPtr.Zero, out h);
             if (rc != 0) { err = "CreateVirtualDisk " + rc; return -1; }
         }
@@ -483,8 +483,8 @@ internal static class OBBETORAlphaDisk
                     // The first partition is kept as a fallback, but any later partition that has
                     // a letter replaces it. For example, partitions 1 (no letter) and 2 (F) give 2
                     // and F.
-                    if (partNo < 0 || l != (char)0) { partNo = pn; letter = l; }
-                    if (l != (char)0) break;
+                    if (partNo < 0 || l != '\0') { partNo = pn; letter = l; }
+                    if (l != '\0') break;
                 }
             }
         }
