@@ -73,14 +73,13 @@ internal static class OBBETORAlphaDisk
             if (a.Length < 2) return 10;
             string verb = a[0].ToLowerInvariant();
             if (verb == "uninstall") return Uninstall(a);
-            string root = a[1].Trim().Trim('"');
-            string vhd = Path.GetFullPath(root);
+            string vhd = Path.GetFullPath(a[1].Trim().Trim('"'));
             if (!SafeVhd(vhd)) return 11;
             // The argument layout differs by verb: create and recreate take "verb vhd gb root
             // [letter]", while the other verbs take "verb vhd root", so the root is read from a[3]
             // or a[2] accordingly.
             string rootArg = (verb == "create" || verb == "recreate") ? (a.Length > 3 ? a[3] : "") : (a.Length > 2 ? a[2] : "");
-            root = (rootArg ?? "").Trim().Trim('"');
+            string root = (rootArg ?? "").Trim().Trim('"');
             if (root.Length > 0)
             {
                 root = Path.GetFullPath(root);
